@@ -54,7 +54,7 @@ namespace Digitizer.MapsTool
             List<DeviceMapType> deviceMapTypes = new List<DeviceMapType>();
             if (_options.RamTrackMap)
             {
-                deviceMapTypes.Add(DeviceMapType.RamTracking);
+                deviceMapTypes.Add(DeviceMapType.RamTrack);
             }
 
             if (_options.FlashTrackMap)
@@ -79,7 +79,7 @@ namespace Digitizer.MapsTool
 
             if (_options.RamOtfcRelativeDelta)
             {
-                deviceMapTypes.Add(DeviceMapType.OtfcRelativeDelta);
+                deviceMapTypes.Add(DeviceMapType.RamOtfcRelativeDelta);
             }
 
             if (_options.RamActivePenCalibration)

@@ -168,6 +168,11 @@ namespace Digitizer.MapsTool.Logic
             {
                 this.CreateCalculatedMaps();
                 stringMaps.AppendFormat("Calculated Map");
+                if (!logHeadLine)
+                {
+                    stringMaps.AppendLine();
+                }
+
                 this.DumpCalculatedMap(ref stringMaps, logHeadLine);
             }
 
