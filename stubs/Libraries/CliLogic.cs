@@ -52,8 +52,7 @@ namespace Digitizer.CliTool.Logic
                 return FirmwareErrorCodes.WrongInputParameters;
             }
 
-            string command = Command;
-            return _device.Exchange($"Cli {command}", _sensorId, device => device.RunCli(command)) == null ? FirmwareErrorCodes.UnknownError : FirmwareErrorCodes.NoError;
+            return _device.Exchange($"Cli {Command}", _sensorId, device => device.RunCli(Command)) == null ? FirmwareErrorCodes.UnknownError : FirmwareErrorCodes.NoError;
         }
     }
 }
