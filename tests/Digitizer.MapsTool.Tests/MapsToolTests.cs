@@ -129,6 +129,9 @@ namespace Digitizer.MapsTool.Tests
             string expected = "MapType,0x25,Height,4,Width,3,\n" + string.Concat(Enumerable.Range(0, 3).Select(n => $"Map #{n}\n" + Table(frames[n % 2], headLine: true) + "\n"));
             Assert.Equal(expected, Csv("heat.csv"));
             Assert.True(log.LastIndexOf("IsForce 0,0") > Math.Max(log.LastIndexOf("Heat report"), log.LastIndexOf("IsForce 1")));
+
+            _device["HeatFrames"] = new JsonArray();
+            AssertFails(FirmwareErrorCodes.UnknownError, "Cli SetIsForceSendFullFrame IsForce 0,0", "-f", "-m", "2", "--verbose");
         }
 
         [Fact]

@@ -19,6 +19,7 @@ namespace Digitizer.MapsTool.Logic
         private const string IS_FORCE_SEND_FULL_FRAME_CLI_COMMAND = "SetIsForceSendFullFrame IsForce";
         private const int ENABLE_FORCE_SEND_FULL_FRAME = 1;
         private const int DISABLE_FORCE_SEND_FULL_FRAME = 0;
+        private const int HEAT_MAP_TIMEOUT_MS = 1000;
         private readonly ManualResetEvent mMapCollectionEndEvent = new ManualResetEvent(false);
         private Queue<byte[,]> _mapsQueue = new Queue<byte[,]>();
 
@@ -65,11 +66,15 @@ namespace Digitizer.MapsTool.Logic
                 new HeatReportListener(ref device, DeviceType.Digitizer, (sensorId > 0), sensorId == RIGHT_SCREEN_SENSOR_ID);
             _heatReportListener.ReportReady += OnNewReportLogic;
             _heatReportListener.StartListen();
-            mMapCollectionEndEvent.WaitOne();
+            bool allHeatMapsRead = mMapCollectionEndEvent.WaitOne(System.TimeSpan.FromMilliseconds(HEAT_MAP_TIMEOUT_MS * (double)System.Math.Max(mNumberOfHeatMapsToDump, 1)));
+            if (!allHeatMapsRead)
+            {
+                _heatReportListener.StopListen();
+            }
 
             EnableDisableSendingFullFrame(false);
 
-            return true;
+            return allHeatMapsRead;
         }
 
         private void EnableDisableSendingFullFrame(bool isEnable)
