@@ -61,22 +61,22 @@ namespace Digitizer.MapsTool.Logic
         public bool DumpMap(bool logCalculatedMap, bool logHeadLine, byte sensorId = 0)
         {
             bool r;
-            string rp;
+            string filePath;
             bool append;
             if (string.IsNullOrWhiteSpace(OutFile))
             {
-                rp = GetFileName(sensorId);
+                filePath = GetFileName(sensorId);
                 append = false;
             }
             else
             {
-                rp = OutFile;
+                filePath = OutFile;
                 append = true;
             }
 
             try
             {
-                using (StreamWriter writer = new StreamWriter(rp, append))
+                using (StreamWriter writer = new StreamWriter(filePath, append))
                 {
                     r = Dump(writer, logCalculatedMap, logHeadLine);
                 }
@@ -89,7 +89,7 @@ namespace Digitizer.MapsTool.Logic
             }
             if (r)
             {
-                string str = Path.GetFullPath(rp);
+                string str = Path.GetFullPath(filePath);
                 _log.Info("Dump file " + str + " created");
             }
 

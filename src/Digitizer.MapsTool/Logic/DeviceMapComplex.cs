@@ -16,7 +16,7 @@ namespace Digitizer.MapsTool.Logic
         private struct Complex
         {
             public int Real;
-            public int Image;
+            public int Imaginary;
         }
 
         private readonly Complex[] mVectorShort;
@@ -38,7 +38,7 @@ namespace Digitizer.MapsTool.Logic
             magnitudeString.Append("Magnitude,");
             for (int i = 0; i < this.mVectorLong.Length; i++)
             {
-                this.mVectorLongMagnitude[i] = Math.Sqrt(Math.Pow(this.mVectorLong[i].Image, 2) + Math.Pow(this.mVectorLong[i].Real, 2));
+                this.mVectorLongMagnitude[i] = Math.Sqrt(Math.Pow(this.mVectorLong[i].Imaginary, 2) + Math.Pow(this.mVectorLong[i].Real, 2));
                 magnitudeString.Append(this.mVectorLongMagnitude[i]);
                 magnitudeString.Append(",");
             }
@@ -52,7 +52,7 @@ namespace Digitizer.MapsTool.Logic
             magnitudeString.Append("Magnitude,");
             for (int i = 0; i < this.mVectorShort.Length; i++)
             {
-                this.mVectorShortMagnitude[i] = Math.Sqrt(Math.Pow(this.mVectorShort[i].Image, 2) + Math.Pow(this.mVectorShort[i].Real, 2));
+                this.mVectorShortMagnitude[i] = Math.Sqrt(Math.Pow(this.mVectorShort[i].Imaginary, 2) + Math.Pow(this.mVectorShort[i].Real, 2));
                 magnitudeString.Append(this.mVectorShortMagnitude[i]);
                 magnitudeString.Append(",");
             }
@@ -71,7 +71,7 @@ namespace Digitizer.MapsTool.Logic
             outputString.Append(str);
             outputString.AppendLine(string.Empty);
             outputString.Append("Image,");
-            StringBuilder res = MapsDumper.CreateVectorFinalResults(false, false, axisLabelName, false, vector.Select(x => x.Image).ToArray());
+            StringBuilder res = MapsDumper.CreateVectorFinalResults(false, false, axisLabelName, false, vector.Select(x => x.Imaginary).ToArray());
             outputString.Append(res);
             outputString.AppendLine(string.Empty);
             
@@ -143,7 +143,7 @@ namespace Digitizer.MapsTool.Logic
                 for (int i = 0; i < valsLong.Length; i++)
                 {
                     mVectorLong[i].Real = valsLong[i];
-                    mVectorLong[i].Image = valsLongj[i];
+                    mVectorLong[i].Imaginary = valsLongj[i];
                 }
             }
             if (r)
@@ -158,7 +158,7 @@ namespace Digitizer.MapsTool.Logic
             {
                 for (int i = 0; i < valsShortj.Length; i++)
                 {
-                    mVectorShort[i].Image = valsShortj[i];
+                    mVectorShort[i].Imaginary = valsShortj[i];
                     mVectorShort[i].Real = valsShort[i];
                 }
             }

@@ -10,7 +10,7 @@ namespace Digitizer.MapsTool.Logic
 
     internal class DeviceMapShort : DeviceMapBase
     {
-        public const byte RAM_BIT_SIFT_BAND_ID = 0xFF;
+        public const byte RAM_BIT_SHIFT_BAND_ID = 0xFF;
         private readonly ushort[][] mData;
         private readonly ushort[][] mCalcData;
         private readonly int[][] mCalcDataDiff;

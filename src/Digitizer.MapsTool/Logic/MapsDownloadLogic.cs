@@ -12,7 +12,7 @@ namespace Digitizer.MapsTool.Logic
     {
         private static readonly NLog.Logger _log = LogManager.GetCurrentClassLogger();
 
-        public static bool GetMaps(ref AccessNcpTransport device, DeviceMapType[] mapsToGet, int timeout, byte sensorId, int[] bandIdPram, string outFileName, bool logCalculatedMap, bool logHeadLine, HostTelemetryClient telemetryClient, uint numberOfHeatMapsToDump)
+        public static bool GetMaps(ref AccessNcpTransport device, DeviceMapType[] mapsToGet, int delay, byte sensorId, int[] bandIds, string outFileName, bool logCalculatedMap, bool logHeadLine, HostTelemetryClient telemetryClient, uint numberOfHeatMapsToDump)
         {
             if (sensorId > 0)
             {
@@ -56,13 +56,13 @@ namespace Digitizer.MapsTool.Logic
                 {
                     case DeviceMapType.FlashTrack:
                     case DeviceMapType.FlashPenCalibration:
-                        maps.AddRange(bandIdPram.Select(bandId=>new DeviceMapShort(mapType, config.HorizontalAntennas, config.VerticalAntennas, (byte)bandId, outFileName, telemetryClient)
+                        maps.AddRange(bandIds.Select(bandId=>new DeviceMapShort(mapType, config.HorizontalAntennas, config.VerticalAntennas, (byte)bandId, outFileName, telemetryClient)
                             { MapReadingType = DeviceMapBase.MapReadingType.Flash }));
                         break;
                     case DeviceMapType.RamTrack:
                     case DeviceMapType.RamOtfcRelativeDelta:
                     case DeviceMapType.RamActivePenCalibration:
-                        maps.Add(new DeviceMapShort(mapType, config.HorizontalAntennas, config.VerticalAntennas, DeviceMapShort.RAM_BIT_SIFT_BAND_ID, outFileName, telemetryClient)
+                        maps.Add(new DeviceMapShort(mapType, config.HorizontalAntennas, config.VerticalAntennas, DeviceMapShort.RAM_BIT_SHIFT_BAND_ID, outFileName, telemetryClient)
                             { MapReadingType = DeviceMapBase.MapReadingType.Ram });
                         break;
                     case DeviceMapType.Relative:
@@ -75,7 +75,7 @@ namespace Digitizer.MapsTool.Logic
                         maps.Add(new DeviceMapComplex(mapType, config.HorizontalAntennas, config.VerticalAntennas, outFileName, telemetryClient));
                         break;
                     case DeviceMapType.DiffMaps:
-                        maps.Add(new DeviceMapShort(mapType, config.HorizontalAntennas, config.VerticalAntennas, DeviceMapShort.RAM_BIT_SIFT_BAND_ID, outFileName, telemetryClient)
+                        maps.Add(new DeviceMapShort(mapType, config.HorizontalAntennas, config.VerticalAntennas, DeviceMapShort.RAM_BIT_SHIFT_BAND_ID, outFileName, telemetryClient)
                           { MapReadingType = DeviceMapBase.MapReadingType.RamMinusFlash });
                         break;
                 }
@@ -84,7 +84,7 @@ namespace Digitizer.MapsTool.Logic
             var ok = false; // assume failure, aggregate success
             foreach (var map in maps)
             {
-                ok = map.Read(ref device, sensorId, timeout);
+                ok = map.Read(ref device, sensorId, delay);
 
                 if (ok)
                 {
