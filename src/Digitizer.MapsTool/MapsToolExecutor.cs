@@ -35,7 +35,7 @@ namespace Digitizer.MapsTool
             if (isAddDateTimeExtension)
             {
                 string fileName = Path.GetFileNameWithoutExtension(filePath);
-                result = Path.Combine(Path.GetDirectoryName(filePath) ?? "", (string.Format("{0}_{1:yyyy-MM-dd_HH_mm_ss}.csv", fileName, DateTime.Now)));
+                result = Path.Combine(Path.GetDirectoryName(filePath) ?? "", string.Format("{0}_{1:yyyy-MM-dd_HH_mm_ss}.csv", fileName, DateTime.Now));
             }
             string directory = Path.GetDirectoryName(result);
             if (!string.IsNullOrEmpty(directory))
@@ -97,16 +97,13 @@ namespace Digitizer.MapsTool
                 deviceMapTypes.Add(DeviceMapType.DiffMaps);
             }
 
-            string tmpStr;
-            MapsToolExecutor._log.Info("\n\rMaps download setup:");
-            tmpStr = deviceMapTypes.Aggregate("Maps to download: ", (current, deviceMapType) => current + string.Format("{0}(0x{1:x2})\t", deviceMapType, (byte)deviceMapType));
-            MapsToolExecutor._log.Info(tmpStr);
-            tmpStr = string.Format("Band ID:{0} Delay:{1} Sid:{2}", _options.BandId == null ? "NA" : _options.BandId.ToString(), _options.Delay, _options.DeviceIndex);
-            MapsToolExecutor._log.Info(tmpStr);
+            _log.Info("\n\rMaps download setup:");
+            _log.Info(deviceMapTypes.Aggregate("Maps to download: ", (current, deviceMapType) => current + string.Format("{0}(0x{1:x2})\t", deviceMapType, (byte)deviceMapType)));
+            _log.Info(string.Format("Band ID:{0} Delay:{1} Sid:{2}", _options.BandId == null ? "NA" : _options.BandId, _options.Delay, _options.DeviceIndex));
 
             if (!deviceMapTypes.Any())
             {
-                MapsToolExecutor._log.Error("Please provide at least one map to download");
+                _log.Error("Please provide at least one map to download");
                 returnCode = FirmwareErrorCodes.WrongInputParameters;
                 return (int)returnCode;
             }
@@ -118,7 +115,7 @@ namespace Digitizer.MapsTool
 
                 if (string.IsNullOrWhiteSpace(_options.BandId))
                 {
-                    MapsToolExecutor._log.Error("Please provide at least one band id");
+                    _log.Error("Please provide at least one band id");
                     returnCode = FirmwareErrorCodes.WrongInputParameters;
                     return (int)returnCode;
                 }
@@ -147,7 +144,7 @@ namespace Digitizer.MapsTool
                 catch (Exception ex)
                 {
                    returnCode = FirmwareErrorCodes.ApplicationExceptionError;
-                   MapsToolExecutor._log.Fatal($"Exception thrown: {ex}");
+                   _log.Fatal($"Exception thrown: {ex}");
                    _telemetryClient.TrackException(ex);
                 }
             }

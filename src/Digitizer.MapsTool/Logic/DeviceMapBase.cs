@@ -8,7 +8,7 @@ namespace Digitizer.MapsTool.Logic
 {
     public abstract class DeviceMapBase
     {
-        protected static readonly NLog.Logger _log = LogManager.GetCurrentClassLogger();
+        protected static readonly Logger _log = LogManager.GetCurrentClassLogger();
 
         public enum MapReadingType
         {
@@ -169,6 +169,6 @@ namespace Digitizer.MapsTool.Logic
         internal abstract bool ReadAntenna(int antennaIndex, ref AccessNcpTransport device, byte sensorId);
         protected abstract bool ReadFullMaps(ref AccessNcpTransport device, byte sensorId);
 
-        internal abstract bool ReadSearchMap(ref NCPTransport.AccessNcpTransport device, byte sensorId);
+        internal abstract bool ReadSearchMap(ref AccessNcpTransport device, byte sensorId);
     }
 }

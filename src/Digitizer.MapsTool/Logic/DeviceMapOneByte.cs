@@ -21,7 +21,7 @@ namespace Digitizer.MapsTool.Logic
             return NcpMessagesApi.ReadAntennaJunctionsByteArray(ref device, (byte)MapType, (ushort)antennaIndex, ref this.mMap[antennaIndex], sensorId);
         }
 
-        internal override bool ReadSearchMap(ref NCPTransport.AccessNcpTransport device, byte sensorId)
+        internal override bool ReadSearchMap(ref AccessNcpTransport device, byte sensorId)
         {
             throw new System.NotSupportedException();
         }

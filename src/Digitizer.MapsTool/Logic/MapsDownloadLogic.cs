@@ -10,7 +10,7 @@ namespace Digitizer.MapsTool.Logic
 {
     public static class MapsDownloadLogic
     {
-        private static readonly NLog.Logger _log = LogManager.GetCurrentClassLogger();
+        private static readonly Logger _log = LogManager.GetCurrentClassLogger();
 
         public static bool GetMaps(ref AccessNcpTransport device, DeviceMapType[] mapsToGet, int delay, byte sensorId, int[] bandIds, string outFileName, bool logCalculatedMap, bool logHeadLine, HostTelemetryClient telemetryClient, uint numberOfHeatMapsToDump)
         {
